@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace MinecraftLauncher;
+
+public partial class App : Application
+{
+}
