@@ -21,7 +21,7 @@ public class ClasspathBuilder
 {
     private static readonly HttpClient HttpClient = new HttpClient();
     
-    private static readonly string[] Repositories = new[]
+    private static string[] Repositories => Environment.GetEnvironmentVariable("LANVORIX_MIRROR") is { } mirror ? new[] { mirror } : new[]
     {
         "https://maven.fabricmc.net/",
         "https://repo1.maven.org/maven2/",
@@ -110,7 +110,7 @@ public class ClasspathBuilder
             await ProcessDependencyAsync($"{kv.Key}:{kv.Value}");
         }
 
-        var profileUrl = $"https://meta.fabricmc.net/v2/versions/loader/{minecraftVersion}/{loaderVersion}/profile/json";
+        var profileUrl = $"{Environment.GetEnvironmentVariable("LANVORIX_MIRROR") ?? "https://meta.fabricmc.net/"}v2/versions/loader/{minecraftVersion}/{loaderVersion}/profile/json";
         var profileJson = await HttpClient.GetStringAsync(profileUrl);
         using var profileDoc = JsonDocument.Parse(profileJson);
 
@@ -288,7 +288,7 @@ public class ClasspathBuilder
                     }
                 }
 
-                foreach (var dep in doc.Descendants(ns + "dependency"))
+                foreach (var dep in doc.Root?.Element(ns + "dependencies")?.Elements(ns + "dependency") ?? Enumerable.Empty<XElement>())
                 {
                     var scope = dep.Element(ns + "scope")?.Value ?? "compile";
                     if (scope == "test" || scope == "provided" || scope == "system") continue;
