@@ -83,8 +83,7 @@ namespace MinecraftLauncher
                 await InstallModsAsync(settings);
 
                 StatusText.Text = "Запуск игры...";
-                var startInfo = new ProcessStartInfo("javaw") { WorkingDirectory = gameDir };
-                foreach (var argument in new[]
+                var startInfo = new ProcessStartInfo("javaw", new[]
                 {
                     $"-Xmx{settings.AllocatedMemoryMB}M",
                     "-cp", string.Join(Path.PathSeparator, classpath),
@@ -97,8 +96,8 @@ namespace MinecraftLauncher
                     "--accessToken", "0" // офлайн-игра: у лаунчера нет входа в аккаунт
                 })
                 {
-                    startInfo.ArgumentList.Add(argument);
-                }
+                    WorkingDirectory = gameDir
+                };
                 var game = Process.Start(startInfo)!;
                 StatusText.Text = "Игра запущена.";
 
