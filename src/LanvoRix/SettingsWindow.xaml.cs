@@ -113,7 +113,15 @@ namespace MinecraftLauncher
             bool pathChanged = !newPath.Equals(settings.InstallationPath, StringComparison.OrdinalIgnoreCase);
             settings.InstallationPath = newPath;
             
-            settings.Save();
+            try
+            {
+                settings.Save();
+            }
+            catch (IOException ex)
+            {
+                MessageBox.Show(ex.Message, "Ошибка", MessageBoxButton.OK, MessageBoxImage.Error);
+                return;
+            }
             
             if (pathChanged)
             {

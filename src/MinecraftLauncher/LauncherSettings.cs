@@ -49,8 +49,9 @@ public class LauncherSettings
             var json = JsonSerializer.Serialize(this, new JsonSerializerOptions { WriteIndented = true });
             File.WriteAllText(SettingsPath, json);
         }
-        catch (Exception)
+        catch (Exception ex)
         {
+            throw new IOException($"Не удалось сохранить настройки: {ex.Message}", ex);
         }
     }
 }

@@ -325,7 +325,7 @@ public class ClasspathBuilder
                         await ProcessDependencyAsync($"{depGroupId}:{depArtifactId}:{depVersion}");
                 }
             }
-            catch 
+            catch (System.Xml.XmlException)
             {
                 // Игнорируем ошибки парсинга пом-файла (иногда в pom бывают уродливые теги или non-standard формат)
             }
@@ -361,6 +361,7 @@ public class ClasspathBuilder
             return;
         }
 
+        Exception? error = null;
         foreach (var repo in Repositories)
         {
             var downloadUrl = repo + nativeUrlPath;
@@ -379,8 +380,9 @@ public class ClasspathBuilder
                     }
                 }
             }
-            catch { }
+            catch (Exception ex) { error = ex; }
         }
+        if (error != null) throw new IOException($"Не удалось скачать натив {nativeFileName}: {error.Message}", error);
         Console.WriteLine($"[ClasspathBuilder] Не удалось скачать натив: {nativeFileName}");
     }
 
@@ -437,6 +439,7 @@ public class ClasspathBuilder
 
         if (File.Exists(localPath)) return (localPath, "cache");
 
+        Exception? error = null;
         foreach (var repo in Repositories)
         {
             var downloadUrl = $"{repo}{relativePath}";
@@ -453,8 +456,9 @@ public class ClasspathBuilder
                     }
                 }
             }
-            catch { }
+            catch (Exception ex) { error = ex; }
         }
+        if (error != null) throw new IOException($"Не удалось скачать {jarFile}: {error.Message}", error);
         return null;
     }
 }
