@@ -334,7 +334,7 @@ public class ClasspathBuilder
         var jarPath = await DownloadJarAsync(mavenCoord);
         if (jarPath != null && !_classpath.Any(x => x.Coord == mavenCoord))
         {
-            _classpath.Add((mavenCoord, jarPath.Value.Item1, jarPath.Value.Item2));
+            _classpath.Add((mavenCoord, jarPath.Value.Path, jarPath.Value.Source));
         }
     }
 
