@@ -29,8 +29,7 @@ namespace MinecraftLauncher
         
         private void MemorySlider_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
         {
-            int value = (int)e.NewValue;
-            UpdateMemoryText(value);
+            UpdateMemoryText((int)e.NewValue);
         }
         
         private void UpdateMemoryText(int mb)
